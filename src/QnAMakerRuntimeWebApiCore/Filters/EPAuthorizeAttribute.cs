@@ -1,0 +1,12 @@
+namespace QnAMakerRuntimeWebApiCore.Filters
+{
+    using System;
+
+    /// <summary>
+    /// Marks controllers whose requests must carry a valid endpoint key.
+    /// </summary>
+    /// <seealso cref="System.Attribute" />
+    public class EPAuthorizeAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,32 @@
+namespace Microsoft.QnAMaker.Common.Constants.Enums
+{
+    public enum RuntimeErrorCode
+    {
+        ServiceError,
+        BadArgument,
+        NullParameter,
+        Unauthorized,
+        StorageConnectionFailure,
+        NoDocumentsFound,
+        NoSynonymsFound,
+        RuntimeCreateKbFailed,
+        RuntimeUpdateKbFailed,
+        RuntimePublishFailed,
+        RuntimeDeleteFailed,
+        FeedbackUpdateFailed,
+        ReplaceSynonymsFailed,
+        CreateKBFailed,
+        UpdateKBFailed,
+        DeleteKBFailed,
+        DownloadKBFailed,
+        PublishKBFailed,
+        DownloadSynonymKBFailed,
+        ReplaceSynonymKBFailed,
+        AzureSearchNullResponse,
+        AzureSearchIndexMaxLimitReached,
+        AzureSearchThrottled,
+        AzureSearchForbidden,
+        AzureSearchConflict,
+        BadIndexStateForUpdate,
+    }
+}

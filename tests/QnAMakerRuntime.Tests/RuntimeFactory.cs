@@ -37,6 +37,8 @@ namespace QnAMakerRuntime.Tests
             ["ConfigFilesPathOld"] = Path.Combine(DataPath, "old"),
             ["PrivateConfigFilesPath"] = Path.Combine(DataPath, "private"),
             ["KeyVaultSecrets:TestCertificate"] = "certificate-value",
+            ["AzureSearchName"] = "test-search",
+            ["AzureSearchMaxIndexes"] = "8",
         };
 
         public static readonly RuntimeFactory Instance = new RuntimeFactory();

@@ -465,7 +465,7 @@ namespace QnAMakerRuntimeWebApiCore.Controllers
         /// <response code="500">Some Internal Error Occurred</response>
         [Route("knowledgebases/{kbId}/{state?}")]
         [HttpDelete]
-        public async Task<ActionResult> DeleteKb(string kbId, [FromQuery] string state = null)
+        public async Task<ActionResult> DeleteKb(string kbId, string state = null)
         {
             // state is optional; a null value is passed as it is to DeleteKb.
             if (kbId != null)

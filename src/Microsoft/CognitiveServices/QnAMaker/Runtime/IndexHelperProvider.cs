@@ -1,3 +1,4 @@
+using Microsoft.Azure.Search.StandIn;
 using Microsoft.CognitiveServices.QnAMaker.Runtime.Secrets;
 
 namespace Microsoft.CognitiveServices.QnAMaker.Runtime
@@ -11,7 +12,8 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
 
         public IndexHelperProvider(RuntimeSettings runtimeSettings, SecretProvider secretProvider, AzureTableStorage azureTableStorage)
         {
-            this.azureSearchIndexer = new AzureSearchIndexer();
+            var searchService = SearchServiceClient.Connect(runtimeSettings.AzureSearchName, secretProvider.AzureSearchAdminKey, runtimeSettings.AzureSearchMaxIndexes);
+            this.azureSearchIndexer = new AzureSearchIndexer(searchService);
         }
 
         public AzureSearchIndexer GetAzureSearchIndexer()

@@ -52,13 +52,28 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
 
         public string DefaultAnswer => this.Get(SettingsKeys.DefaultAnswer);
 
-        public int RuntimePort => int.TryParse(this.Get(SettingsKeys.RuntimePort), out var port) ? port : 0;
+        public int RuntimePort => this.GetInt(SettingsKeys.RuntimePort);
 
         public bool EnableMultipleTestIndex => this.GetBool(SettingsKeys.EnableMultipleTestIndex);
+
+        /// <summary>
+        /// Name of the search service holding the indexes.
+        /// </summary>
+        public string AzureSearchName => this.Get(SettingsKeys.AzureSearchName);
+
+        /// <summary>
+        /// The most indexes the search service holds (its tier's quota).
+        /// </summary>
+        public int AzureSearchMaxIndexes => this.GetInt(SettingsKeys.AzureSearchMaxIndexes);
 
         private string Get(string key)
         {
             return this.settings.TryGetValue(key, out var value) ? value : null;
+        }
+
+        private int GetInt(string key)
+        {
+            return int.TryParse(this.Get(key), out var value) ? value : 0;
         }
 
         private bool GetBool(string key)

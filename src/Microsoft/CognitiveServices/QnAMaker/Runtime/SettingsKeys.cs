@@ -21,5 +21,7 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         public const string DefaultAnswer = "DefaultAnswer";
         public const string RuntimePort = "RuntimePort";
         public const string EnableMultipleTestIndex = "EnableMultipleTestIndex";
+        public const string AzureSearchName = "AzureSearchName";
+        public const string AzureSearchMaxIndexes = "AzureSearchMaxIndexes";
     }
 }

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Microsoft.CognitiveServices.QnAMaker.Runtime;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -101,8 +100,8 @@ namespace QnAMakerRuntime.Tests
             var settings = JObject.Parse(await this.factory.Client().GetStringAsync("endpointsettings"));
             Assert.True((bool)settings["activeLearning"]["enable"]);
 
-            var restarted = new EndpointSettingsManager(RuntimeFactory.Settings["ConfigFilesPath"], null, null, null, false);
-            Assert.True(restarted.GetEndpointSettings().ActiveLearning.Enable);
+            var stored = JObject.Parse(File.ReadAllText(Path.Combine(RuntimeFactory.Settings["ConfigFilesPath"], "EndpointSettings.json")));
+            Assert.True((bool)stored["activeLearning"]["enable"]);
 
             await this.factory.Client().PatchAsync("endpointsettings", RuntimeFactory.Json(new { activeLearning = new { enable = false } }));
         }

@@ -74,6 +74,11 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         public void AddAlternateQuestions(string testKbNamespace, IDictionary<string, List<string>> questionsById)
         {
             var index = this.searchService.GetIndex(TestIndexName(testKbNamespace));
+            if (index == null)
+            {
+                return;
+            }
+
             var stored = index.Search("*", d => questionsById.ContainsKey((string)d["id"]), SearchFields, int.MaxValue).Select(d => d.ToObject<AzureSearchQnA>(Serializer));
             index.Merge(stored.Select(q => JObject.FromObject(
                 new { q.Id, AlternateQuestions = (q.AlternateQuestions ?? new List<string>()).Union(questionsById[q.Id]).ToList() }, Serializer)));

@@ -1,12 +1,14 @@
 using System.IO;
 using Microsoft.CognitiveServices.QnAMaker.Runtime.Events;
+using Microsoft.CognitiveServices.QnAMaker.Runtime.Events.Models;
 using Microsoft.QnAMaker.Common.Models.DTOs;
 using Newtonsoft.Json;
 
 namespace Microsoft.CognitiveServices.QnAMaker.Runtime
 {
     /// <summary>
-    /// Keeps the endpoint settings in a JSON file under the config folder and a copy in memory.
+    /// Keeps the endpoint settings in a JSON file under the config folder and a copy in memory,
+    /// and tells the active learning service whether active learning is on.
     /// </summary>
     public class EndpointSettingsManager
     {
@@ -14,13 +16,16 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         private static readonly object Locker = new object();
         private readonly string settingsFilePath;
         private readonly EventManager eventManager;
+        private readonly ActiveLearningService activeLearningService;
         private EndpointSettingsDTO endpointSettings;
 
         public EndpointSettingsManager(string configFilesPath, EventManager eventManager, ActiveLearningService activeLearningService, RankerHelper rankerHelper, bool isMultiTenant)
         {
             this.settingsFilePath = Path.Combine(configFilesPath, EndpointSettingsFileName);
             this.eventManager = eventManager;
+            this.activeLearningService = activeLearningService;
             this.ReloadEndpointSettings();
+            eventManager.RegisterHandler(RuntimeEventType.EndpointSettings, e => this.ReloadEndpointSettings());
         }
 
         public EndpointSettingsDTO GetEndpointSettings()
@@ -43,8 +48,10 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
                 Directory.CreateDirectory(Path.GetDirectoryName(this.settingsFilePath));
                 File.WriteAllText(this.settingsFilePath, JsonConvert.SerializeObject(settings));
                 this.endpointSettings = settings;
+                this.activeLearningService.IsEnabled = settings.ActiveLearning?.Enable == true;
             }
 
+            this.eventManager.WriteEvent(new RuntimeEvent { EventType = RuntimeEventType.EndpointSettings });
             return true;
         }
 
@@ -58,6 +65,7 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
                 this.endpointSettings = File.Exists(this.settingsFilePath)
                     ? JsonConvert.DeserializeObject<EndpointSettingsDTO>(File.ReadAllText(this.settingsFilePath))
                     : new EndpointSettingsDTO { ActiveLearning = new ActiveLearningSettingsDTO() };
+                this.activeLearningService.IsEnabled = this.endpointSettings.ActiveLearning?.Enable == true;
             }
         }
     }

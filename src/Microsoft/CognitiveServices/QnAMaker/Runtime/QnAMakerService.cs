@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.CognitiveServices.QnAMaker.Runtime.Events;
+using Microsoft.CognitiveServices.QnAMaker.Runtime.Events.Models;
 using Microsoft.CognitiveServices.QnAMaker.Runtime.Exceptions;
 using Microsoft.CognitiveServices.QnAMaker.Runtime.Models;
 using Microsoft.CognitiveServices.QnAMaker.Runtime.Secrets;
@@ -34,6 +35,8 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         private readonly RankerHelper rankerHelper;
         private readonly ITelemetryClient telemetryClient;
         private readonly string defaultAnswer;
+        private readonly EventManager eventManager;
+        private readonly ActiveLearningService activeLearningService;
         private readonly Action<bool, MultipleLanguagesState> refreshRuntimeLanguage;
 
         /// <summary>
@@ -59,8 +62,11 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
             this.rankerHelper = rankerHelper;
             this.telemetryClient = telemetryClient;
             this.defaultAnswer = defaultAnswer;
+            this.eventManager = eventManager;
+            this.activeLearningService = activeLearningService;
             this.refreshRuntimeLanguage = refreshRuntimeLanguage;
             this.RuntimeSettings = runtimeSettings;
+            eventManager.RegisterHandler(RuntimeEventType.Kb, e => this.RefreshTermCounts(e.KbId, null));
         }
 
         public RuntimeSettings RuntimeSettings { get; }
@@ -91,7 +97,7 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
             indexer.DeleteTestQnAs(ns, indexer.GetQnAs(kbId, false, ns)?.Select(q => q.Id) ?? Enumerable.Empty<string>());
             indexer.UploadTestQnAs(ns, language, ToSearchQnAs(kbId, input.QnaList ?? new List<QnADTO>(), 0));
 
-            this.RefreshTermCounts(kbId, ns);
+            this.OnKbChanged(kbId, ns);
             this.refreshRuntimeLanguage(false, qnaRequestContext.MultipleLanguagesState);
             return Task.FromResult(true);
         }
@@ -119,7 +125,7 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
                 .Concat(ToSearchQnAs(kbId, input.Add ?? new List<QnADTO>(), lastId, newIds: true));
             indexer.UploadTestQnAs(ns, LanguageConstants.DefaultLanguage, written);
 
-            this.RefreshTermCounts(kbId, ns);
+            this.OnKbChanged(kbId, ns);
             return Task.FromResult(true);
         }
 
@@ -265,9 +271,13 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
             throw new NotImplementedException("Issue 6: prebuilt answers (J27).");
         }
 
+        /// <summary>
+        /// Keeps the feedback for the next active learning clustering pass.
+        /// </summary>
         public Task<bool> UpdateFeedbackRecords(string kbId, FeedbackRecordsDTO feedbackRecords, QnaRequestContext qnaRequestContext)
         {
-            throw new NotImplementedException("Issue 4: train feedback (J14).");
+            this.activeLearningService.AddFeedback(kbId, qnaRequestContext.TestKbNamespace, feedbackRecords.FeedbackRecords);
+            return Task.FromResult(true);
         }
 
         /// <summary>
@@ -322,17 +332,35 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         }
 
         /// <summary>
-        /// No hook of the service's own remains: the request is logged.
+        /// The service's own hooks: a forced active learning clustering pass; a body with no flag
+        /// set is only logged.
         /// </summary>
         public Task CallIntegrationTestHooks(IntegrationTestHooksDTO integrationTestHooksDTO)
         {
-            this.telemetryClient.TrackInfo("Integration test hook with no flag set", integrationTestHooksDTO.GetPropertiesDictionary());
+            if (integrationTestHooksDTO.ForceActiveLearningClustering)
+            {
+                this.activeLearningService.ClusterFeedback();
+            }
+            else
+            {
+                this.telemetryClient.TrackInfo("Integration test hook with no flag set", integrationTestHooksDTO.GetPropertiesDictionary());
+            }
+
             return Task.CompletedTask;
         }
 
-        public void RefreshTermCounts(string kbId, string testKbNamespace)
+        private void RefreshTermCounts(string kbId, string testKbNamespace)
         {
             this.termCounts[kbId] = this.CountTerms(kbId, testKbNamespace);
+        }
+
+        /// <summary>
+        /// Counts the knowledge base's terms again and tells the other computers to do so.
+        /// </summary>
+        private void OnKbChanged(string kbId, string testKbNamespace)
+        {
+            this.RefreshTermCounts(kbId, testKbNamespace);
+            this.eventManager.WriteEvent(new RuntimeEvent { EventType = RuntimeEventType.Kb, KbId = kbId });
         }
 
         private static bool ParseState(string state)

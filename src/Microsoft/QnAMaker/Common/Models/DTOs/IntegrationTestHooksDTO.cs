@@ -36,5 +36,10 @@ namespace Microsoft.QnAMaker.Common.Models.DTOs
         public bool ImportLargeKB { get; set; }
 
         public UpdateKbRuntimeInput UpdateKbDocuments { get; set; }
+
+        /// <summary>
+        /// Handed to the service: runs an active learning clustering pass at once.
+        /// </summary>
+        public bool ForceActiveLearningClustering { get; set; }
     }
 }

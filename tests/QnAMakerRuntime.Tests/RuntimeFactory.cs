@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
@@ -19,8 +24,8 @@ namespace QnAMakerRuntime.Tests
 {
     /// <summary>
     /// The runtime in single-tenant mode on the test host, with its folders under a new temporary
-    /// folder and a telemetry client that records what it is given. One per test process: the
-    /// runtime keeps process-wide state.
+    /// folder, a telemetry client that records what it is given and its config refresh served by
+    /// the config service stand-in. One per test process: the runtime keeps process-wide state.
     /// </summary>
     public class RuntimeFactory : WebApplicationFactory<QnAMakerRuntimeWebApiCore.Program>
     {
@@ -28,6 +33,8 @@ namespace QnAMakerRuntime.Tests
         public const string SecondaryKey = "test-secondary-key";
 
         public static readonly string DataPath = Path.Combine(Path.GetTempPath(), "qnaruntime-tests-" + Guid.NewGuid().ToString("N"));
+
+        public static readonly string ConfigServiceUrl = StartConfigService();
 
         public static readonly Dictionary<string, string> Settings = new Dictionary<string, string>
         {
@@ -39,6 +46,8 @@ namespace QnAMakerRuntime.Tests
             ["KeyVaultSecrets:TestCertificate"] = "certificate-value",
             ["AzureSearchName"] = "test-search",
             ["AzureSearchMaxIndexes"] = "8",
+            ["IsRefreshRuntimeConfigEnabled"] = "true",
+            ["RefreshConfigUrl"] = ConfigServiceUrl + "/runtimeconfig",
         };
 
         public static readonly RuntimeFactory Instance = new RuntimeFactory();
@@ -57,6 +66,35 @@ namespace QnAMakerRuntime.Tests
         }
 
         public static StringContent Json(object body) => new StringContent(body == null ? string.Empty : JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Runs the stand-in program in this process on a free port, serving RuntimeConfig.json.
+        /// </summary>
+        private static string StartConfigService()
+        {
+            var url = "http://127.0.0.1:" + FreePort();
+            var configFile = Path.Combine(DataPath, "RuntimeConfig.json");
+            Directory.CreateDirectory(DataPath);
+            File.WriteAllText(configFile, "{\"cleanupStaleData\":true,\"rankerVersion\":\"V-test\"}");
+            var args = new[] { "--urls", url, "--RuntimeConfigFile", configFile };
+            Task.Run(() => Assembly.Load("ServiceStandIn").EntryPoint.Invoke(null, new object[] { args }));
+            using var client = new HttpClient();
+            for (var i = 0; i < 100 && !client.PostAsync(url + "/runtimeconfig", null).ContinueWith(t => t.IsCompletedSuccessfully).Result; i++)
+            {
+                Thread.Sleep(100);
+            }
+
+            return url;
+        }
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {

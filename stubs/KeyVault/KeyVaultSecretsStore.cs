@@ -1,6 +1,9 @@
 // Stand-in for the Azure Key Vault secret store: the secrets are read from the configuration
-// section "KeyVaultSecrets" (name -> value) instead of a vault.
+// section "KeyVaultSecrets" (name -> value) instead of a vault, and the vault key is a local
+// AES-256 key made from the secret "TableEncryptionKey".
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Azure.KeyVault.Core;
 using Microsoft.Extensions.Configuration;
@@ -11,6 +14,7 @@ namespace Microsoft.QnAMaker.Common.Helpers
     public class KeyVaultSecretsStore : ISecretsStore
     {
         private const string SecretsSectionName = "KeyVaultSecrets";
+        private const string KeySecretName = "TableEncryptionKey";
         private readonly IConfigurationSection secrets;
 
         public KeyVaultSecretsStore(IConfiguration configuration, bool useCertificateAuth)
@@ -28,7 +32,13 @@ namespace Microsoft.QnAMaker.Common.Helpers
 
         public Task<IKey> GetKeyAsync()
         {
-            throw new NotImplementedException("Issue 6: the key vault key (J25).");
+            var secret = this.secrets[KeySecretName];
+            if (string.IsNullOrEmpty(secret))
+            {
+                throw new InvalidOperationException($"The key vault holds no secret {KeySecretName}.");
+            }
+
+            return Task.FromResult<IKey>(new LocalAesKey(KeySecretName, SHA256.HashData(Encoding.UTF8.GetBytes(secret))));
         }
     }
 }

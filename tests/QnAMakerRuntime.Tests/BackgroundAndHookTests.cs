@@ -28,7 +28,7 @@ namespace QnAMakerRuntime.Tests
         {
             await this.WaitForConfig();
 
-            Assert.Equal("V-test", RuntimeConfig.RankerVersion);
+            Assert.True(RuntimeConfig.Loaded);
             Assert.True(RuntimeConfig.CleanupStaleData);
         }
 
@@ -120,8 +120,9 @@ namespace QnAMakerRuntime.Tests
         }
 
         [Fact]
-        public void OnlyStaleDataFoldersAreDeleted()
+        public async Task OnlyStaleDataFoldersAreDeleted()
         {
+            await this.WaitForConfig();
             var root = Path.Combine(RuntimeFactory.DataPath, "cleanup");
             string Folder(string name, string subfolder, string heartbeat)
             {
@@ -143,7 +144,9 @@ namespace QnAMakerRuntime.Tests
             var other = Folder("other", null, null);
             var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["ConfigFilesPath"] = root, ["ComputerName"] = "cleaner", ["RuntimePort"] = "1" }).Build();
 
-            new DataCleanupHandler(configuration, new RecordingTelemetryClient()).CleanupStaleData();
+            // The handler's scheduler runs its first pass at once.
+            new DataCleanupHandler(configuration, new RecordingTelemetryClient());
+            await WaitUntil(() => !Directory.Exists(stale) && !Directory.Exists(noHeartbeat));
 
             Assert.False(Directory.Exists(stale));
             Assert.False(Directory.Exists(noHeartbeat));
@@ -161,7 +164,10 @@ namespace QnAMakerRuntime.Tests
         private async Task WaitForConfig()
         {
             await this.client.GetAsync("healthstatus");
-            await WaitUntil(() => RuntimeConfig.Loaded);
+            await WaitUntil(() => RuntimeConfig.RankerVersion == "V-test");
+
+            // The refresh resets the runtime metrics after applying the answer.
+            await Task.Delay(500);
         }
 
         private async Task<string> Hook(object body)

@@ -77,7 +77,8 @@ namespace QnAMakerRuntime.Tests
         }
 
         /// <summary>
-        /// Runs the stand-in program in this process on a free port, serving RuntimeConfig.json.
+        /// Runs the stand-in program in this process on a free port, serving RuntimeConfig.json and
+        /// the sign-in and admin key routes.
         /// </summary>
         private static string StartConfigService()
         {
@@ -85,7 +86,7 @@ namespace QnAMakerRuntime.Tests
             var configFile = Path.Combine(DataPath, "RuntimeConfig.json");
             Directory.CreateDirectory(DataPath);
             File.WriteAllText(configFile, "{\"cleanupStaleData\":true,\"rankerVersion\":\"V-test\"}");
-            var args = new[] { "--urls", url, "--RuntimeConfigFile", configFile };
+            var args = new[] { "--urls", url, "--RuntimeConfigFile", configFile, "--ClientSecret", "mi-secret", "--AdminKeys:testsearch", "linked-admin-key" };
             Task.Run(() => Assembly.Load("ServiceStandIn").EntryPoint.Invoke(null, new object[] { args }));
             using var client = new HttpClient();
             for (var i = 0; i < 100 && !client.PostAsync(url + "/runtimeconfig", null).ContinueWith(t => t.IsCompletedSuccessfully).Result; i++)

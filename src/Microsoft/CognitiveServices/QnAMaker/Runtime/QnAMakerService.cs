@@ -37,6 +37,8 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         private readonly string defaultAnswer;
         private readonly EventManager eventManager;
         private readonly ActiveLearningService activeLearningService;
+        private readonly StorageManager storageManager;
+        private readonly SynonymsProvider synonymsProvider;
         private readonly Action<bool, MultipleLanguagesState> refreshRuntimeLanguage;
 
         /// <summary>
@@ -64,6 +66,8 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
             this.defaultAnswer = defaultAnswer;
             this.eventManager = eventManager;
             this.activeLearningService = activeLearningService;
+            this.storageManager = azureTableStorage == null ? null : new StorageManager(azureTableStorage);
+            this.synonymsProvider = synonymsProvider;
             this.refreshRuntimeLanguage = refreshRuntimeLanguage;
             this.RuntimeSettings = runtimeSettings;
             eventManager.RegisterHandler(RuntimeEventType.Kb, e => this.RefreshTermCounts(e.KbId, null));
@@ -85,9 +89,10 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         }
 
         /// <summary>
-        /// Writes the knowledge base's QnAs into the test index, replacing any it had.
+        /// Writes the knowledge base's QnAs into the test index, replacing any it had; in
+        /// multi-tenant mode the caller's subscription then holds the knowledge base.
         /// </summary>
-        public Task<bool> CreateKb(string kbId, CreateKbRuntimeInput input, QnaRequestContext qnaRequestContext)
+        public async Task<bool> CreateKb(string kbId, CreateKbRuntimeInput input, QnaRequestContext qnaRequestContext)
         {
             input.ThrowIfNull(nameof(input));
             var indexer = qnaRequestContext.IndexHelper;
@@ -97,9 +102,14 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
             indexer.DeleteTestQnAs(ns, indexer.GetQnAs(kbId, false, ns)?.Select(q => q.Id) ?? Enumerable.Empty<string>());
             indexer.UploadTestQnAs(ns, language, ToSearchQnAs(kbId, input.QnaList ?? new List<QnADTO>(), 0));
 
+            if (this.storageManager != null)
+            {
+                await this.storageManager.AddKnowledgebase(qnaRequestContext.CSId, kbId);
+            }
+
             this.OnKbChanged(kbId, ns);
             this.refreshRuntimeLanguage(false, qnaRequestContext.MultipleLanguagesState);
-            return Task.FromResult(true);
+            return true;
         }
 
         /// <summary>
@@ -145,9 +155,10 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         }
 
         /// <summary>
-        /// Deletes the test QnAs ("test"), the prod index ("prod") or both (no state).
+        /// Deletes the test QnAs ("test"), the prod index ("prod") or both (no state), and with
+        /// both the subscription's record of the knowledge base.
         /// </summary>
-        public Task<bool> DeleteKb(string kbId, string state, QnaRequestContext qnaRequestContext)
+        public async Task<bool> DeleteKb(string kbId, string state, QnaRequestContext qnaRequestContext)
         {
             var indexer = qnaRequestContext.IndexHelper;
             var ns = qnaRequestContext.TestKbNamespace;
@@ -164,7 +175,12 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
                 indexer.DeleteProdIndex(kbId);
             }
 
-            return Task.FromResult(true);
+            if (isProd == null && this.storageManager != null)
+            {
+                await this.storageManager.DeleteKnowledgebase(qnaRequestContext.CSId, kbId);
+            }
+
+            return true;
         }
 
         /// <summary>
@@ -209,12 +225,19 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         /// <summary>
         /// The best answers from the test or prod index: search candidates for the question and
         /// its synonyms, ranked with the synonyms applied; the default answer when none matches.
-        /// Null when the index does not exist.
+        /// Null when the index does not exist or, in multi-tenant mode, the caller's subscription
+        /// does not hold the knowledge base.
         /// </summary>
         public async Task<QnASearchResultList> GenerateAnswer(string kbId, QueryDTO query, QnaRequestContext qnaRequestContext)
         {
+            if (this.storageManager != null && qnaRequestContext.KnowledgeBaseTableEntity == null)
+            {
+                return null;
+            }
+
             var stopwatch = Stopwatch.StartNew();
-            var synonyms = (await this.DownloadSynonyms(qnaRequestContext, kbId))?.Synonyms.Select(s => s.Alterations).ToList() ?? new List<List<string>>();
+            var synonyms = (this.synonymsProvider != null ? this.synonymsProvider.GetSynonyms(qnaRequestContext.SynonymsTableEntity) : qnaRequestContext.IndexHelper.GetSynonyms())
+                ?? new List<List<string>>();
             var question = ApplySynonyms(query.Question, synonyms);
             var searchText = string.Join(" ", synonyms.Where(g => ContainsWord(question, g[0])).SelectMany(g => g).Prepend(query.Question));
             var top = RuntimeConfig.AzureCandidatesToFetch > 0 ? RuntimeConfig.AzureCandidatesToFetch : DefaultCandidatesToFetch;
@@ -266,9 +289,30 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
             return result;
         }
 
+        /// <summary>
+        /// The documents of the query that best match its question, each with its best sentence as
+        /// the answer span; term counts are taken over those documents.
+        /// </summary>
         public Task<QnASearchResultList> PrebuiltGenerateAnswer(PrebuiltQuery prebuiltQuery)
         {
-            throw new NotImplementedException("Issue 6: prebuilt answers (J27).");
+            var counts = prebuiltQuery.Documents
+                .SelectMany(d => this.rankerHelper.Tokenize(d.Text).Distinct())
+                .GroupBy(term => term)
+                .ToDictionary(g => g.Key, g => g.Count());
+            var answers = prebuiltQuery.Documents
+                .Select((document, index) => new QnASearchResult
+                {
+                    Id = index,
+                    Answer = document.Text,
+                    Source = document.Id,
+                    Score = this.rankerHelper.Score(prebuiltQuery.Question, document.Text, counts),
+                    AnswerSpan = this.rankerHelper.GetAnswerSpan(prebuiltQuery.Question, document.Text, counts),
+                })
+                .Where(a => a.Score > 0)
+                .OrderByDescending(a => a.Score)
+                .Take(prebuiltQuery.Top)
+                .ToList();
+            return Task.FromResult(new QnASearchResultList { Answers = answers });
         }
 
         /// <summary>
@@ -281,18 +325,21 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         }
 
         /// <summary>
-        /// The synonym groups; null when none were ever stored.
+        /// The synonym groups (multi-tenant: the caller's for the knowledge base); null when none
+        /// were ever stored.
         /// </summary>
-        public Task<SynonymsDTO> DownloadSynonyms(QnaRequestContext qnaRequestContext, string kbId)
+        public async Task<SynonymsDTO> DownloadSynonyms(QnaRequestContext qnaRequestContext, string kbId)
         {
-            var synonyms = qnaRequestContext.IndexHelper.GetSynonyms();
-            return Task.FromResult(synonyms == null ? null : new SynonymsDTO { Synonyms = synonyms.Select(g => new AlterationsDTO { Alterations = g }).ToList() });
+            var synonyms = this.synonymsProvider != null
+                ? await this.synonymsProvider.DownloadSynonyms(qnaRequestContext.CSId, kbId)
+                : qnaRequestContext.IndexHelper.GetSynonyms();
+            return synonyms == null ? null : new SynonymsDTO { Synonyms = synonyms.Select(g => new AlterationsDTO { Alterations = g }).ToList() };
         }
 
         /// <summary>
         /// Replaces the synonym groups; each needs words without commas.
         /// </summary>
-        public Task<ReplaceSynonymsOutput> ReplaceSynonyms(List<AlterationsDTO> synonyms, QnaRequestContext qnaRequestContext, string kbId)
+        public async Task<ReplaceSynonymsOutput> ReplaceSynonyms(List<AlterationsDTO> synonyms, QnaRequestContext qnaRequestContext, string kbId)
         {
             var groups = synonyms.Select(s => s?.Alterations?.Select(a => a?.Trim()).ToList()).ToList();
             if (groups.Any(g => g.IsNullOrEmpty() || g.Any(a => string.IsNullOrEmpty(a) || a.Contains(','))))
@@ -300,8 +347,16 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
                 throw new BadArgumentException("Each synonym group needs alterations that are not empty and hold no comma.");
             }
 
-            qnaRequestContext.IndexHelper.SetSynonyms(groups);
-            return Task.FromResult(new ReplaceSynonymsOutput { AreSynonymsReplaced = true });
+            if (this.synonymsProvider != null)
+            {
+                await this.synonymsProvider.ReplaceSynonyms(qnaRequestContext.CSId, kbId, groups);
+            }
+            else
+            {
+                qnaRequestContext.IndexHelper.SetSynonyms(groups);
+            }
+
+            return new ReplaceSynonymsOutput { AreSynonymsReplaced = true };
         }
 
         public Task UpdateRankerAsync(string csId, string key, string rankerFileUri)

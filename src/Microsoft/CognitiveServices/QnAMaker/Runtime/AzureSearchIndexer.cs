@@ -69,6 +69,14 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         }
 
         /// <summary>
+        /// Deletes all the knowledge base's QnAs from the test index.
+        /// </summary>
+        public void DeleteTestKb(string testKbNamespace, string kbId)
+        {
+            this.DeleteTestQnAs(testKbNamespace, this.GetQnAs(kbId, false, testKbNamespace)?.Select(q => q.Id) ?? Enumerable.Empty<string>());
+        }
+
+        /// <summary>
         /// Adds the questions to the stored alternate questions of each QnA.
         /// </summary>
         public void AddAlternateQuestions(string testKbNamespace, IDictionary<string, List<string>> questionsById)

@@ -99,7 +99,7 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
             var ns = qnaRequestContext.TestKbNamespace;
             var language = input.Language == Language.Unspecified ? LanguageConstants.DefaultLanguage : input.Language;
 
-            indexer.DeleteTestQnAs(ns, indexer.GetQnAs(kbId, false, ns)?.Select(q => q.Id) ?? Enumerable.Empty<string>());
+            indexer.DeleteTestKb(ns, kbId);
             indexer.UploadTestQnAs(ns, language, ToSearchQnAs(kbId, input.QnaList ?? new List<QnADTO>(), 0));
 
             if (this.storageManager != null)
@@ -166,7 +166,7 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
 
             if (isProd != true)
             {
-                indexer.DeleteTestQnAs(ns, indexer.GetQnAs(kbId, false, ns)?.Select(q => q.Id) ?? Enumerable.Empty<string>());
+                indexer.DeleteTestKb(ns, kbId);
                 this.termCounts.TryRemove(kbId, out _);
             }
 
@@ -295,10 +295,7 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         /// </summary>
         public Task<QnASearchResultList> PrebuiltGenerateAnswer(PrebuiltQuery prebuiltQuery)
         {
-            var counts = prebuiltQuery.Documents
-                .SelectMany(d => this.rankerHelper.Tokenize(d.Text).Distinct())
-                .GroupBy(term => term)
-                .ToDictionary(g => g.Key, g => g.Count());
+            var counts = this.rankerHelper.CountTerms(prebuiltQuery.Documents.Select(d => new[] { d.Text }));
             var answers = prebuiltQuery.Documents
                 .Select((document, index) => new QnASearchResult
                 {
@@ -475,10 +472,8 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
 
         private Dictionary<string, int> CountTerms(string kbId, string testKbNamespace)
         {
-            return (this.indexHelperProvider.GetAzureSearchIndexer().GetQnAs(kbId, false, testKbNamespace) ?? new List<AzureSearchQnA>())
-                .SelectMany(q => q.Questions.Append(q.Answer).SelectMany(this.rankerHelper.Tokenize).Distinct())
-                .GroupBy(term => term)
-                .ToDictionary(g => g.Key, g => g.Count());
+            var qnas = this.indexHelperProvider.GetAzureSearchIndexer().GetQnAs(kbId, false, testKbNamespace) ?? new List<AzureSearchQnA>();
+            return this.rankerHelper.CountTerms(qnas.Select(q => q.Questions.Append(q.Answer)));
         }
     }
 }

@@ -51,6 +51,17 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         }
 
         /// <summary>
+        /// For each term, how many of the documents (each a group of texts) hold it.
+        /// </summary>
+        public Dictionary<string, int> CountTerms(IEnumerable<IEnumerable<string>> documents)
+        {
+            return documents
+                .SelectMany(texts => texts.SelectMany(this.Tokenize).Distinct())
+                .GroupBy(term => term)
+                .ToDictionary(g => g.Key, g => g.Count());
+        }
+
+        /// <summary>
         /// Similarity of the text to the question, 0 (no shared term) to 100 (the same terms).
         /// </summary>
         public double Score(string question, string text, IDictionary<string, int> termCounts)

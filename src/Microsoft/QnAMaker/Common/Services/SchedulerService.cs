@@ -37,7 +37,7 @@ namespace Microsoft.QnAMaker.Common.Services
             }
             catch (Exception ex)
             {
-                this.telemetryClient?.TrackException(ex);
+                this.telemetryClient.TrackException(ex);
             }
 
             this.timer.Change(succeeded ? this.period : this.failurePeriod, Timeout.InfiniteTimeSpan);

@@ -67,7 +67,6 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime.Events
         private void Write(string eventId, RuntimeEvent runtimeEvent)
         {
             runtimeEvent.ComputerName ??= this.computerName;
-            runtimeEvent.Timestamp = DateTime.UtcNow;
             Directory.CreateDirectory(this.eventsPath);
             File.WriteAllText(Path.Combine(this.eventsPath, eventId + ".json"), JsonConvert.SerializeObject(runtimeEvent));
         }

@@ -1,5 +1,3 @@
-using System;
-
 namespace Microsoft.CognitiveServices.QnAMaker.Runtime.Events.Models
 {
     /// <summary>
@@ -18,8 +16,6 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime.Events.Models
         /// The computer that wrote the event.
         /// </summary>
         public string ComputerName { get; set; }
-
-        public DateTime Timestamp { get; set; }
     }
 
     public enum RuntimeEventType

@@ -73,7 +73,7 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         /// </summary>
         public void DeleteTestKb(string testKbNamespace, string kbId)
         {
-            this.DeleteTestQnAs(testKbNamespace, this.GetQnAs(kbId, false, testKbNamespace)?.Select(q => q.Id) ?? Enumerable.Empty<string>());
+            this.DeleteTestQnAs(testKbNamespace, this.GetQnAs(kbId, false, testKbNamespace, new[] { "id" })?.Select(q => q.Id) ?? Enumerable.Empty<string>());
         }
 
         /// <summary>

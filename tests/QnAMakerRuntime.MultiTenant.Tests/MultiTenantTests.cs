@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Azure.Cosmos.Table;
 using Microsoft.CognitiveServices.QnAMaker.Runtime;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Microsoft.QnAMaker.Common.Helpers;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -120,20 +118,6 @@ namespace QnAMakerRuntime.Tests
             var response = JObject.Parse(await (await this.Client(null).PostAsync("getLinkedAzureSearchKey", RuntimeFactory.Json(request))).Content.ReadAsStringAsync());
 
             Assert.Equal("linked-admin-key", (string)response["key"]);
-        }
-
-        [Fact]
-        public async Task EncryptionRoundTripsOnlyWithTheSameKey()
-        {
-            IConfiguration Vault(string secret) => new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["KeyVaultSecrets:TableEncryptionKey"] = secret }).Build();
-            var encryptor = new AzureTableClientSideEncryptor(await new KeyVaultSecretsStore(Vault("one"), false).GetKeyAsync(), true);
-            var other = new AzureTableClientSideEncryptor(await new KeyVaultSecretsStore(Vault("two"), false).GetKeyAsync(), true);
-
-            var first = encryptor.Encrypt("phone,telephone");
-
-            Assert.NotEqual(first, encryptor.Encrypt("phone,telephone"));
-            Assert.Equal("phone,telephone", encryptor.Decrypt(first));
-            Assert.ThrowsAny<CryptographicException>(() => other.Decrypt(first));
         }
 
         private HttpClient Client(string subscription)

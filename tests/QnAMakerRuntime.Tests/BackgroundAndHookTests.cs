@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -28,8 +27,15 @@ namespace QnAMakerRuntime.Tests
         {
             await this.WaitForConfig();
 
-            Assert.True(RuntimeConfig.Loaded);
-            Assert.True(RuntimeConfig.CleanupStaleData);
+            var request = ConfigRequestRecorder.Requests.First(r => (string)r["hostname"] == RuntimeFactory.Settings["RuntimeNameForCallback"]);
+            Assert.Equal("5.53.0", (string)request["runtimeVersion"]);
+            Assert.Equal(new[] { "testKbGenerateAnswerCount", "prodKbGenerateAnswerCount", "trainApiFeedbackCount", "generateAnswerMetricCount" }, ((JObject)request["runtimeMetrics"]).Properties().Select(p => p.Name));
+
+            // The answer's azureCandidatesToFetch (5) bounds the candidates that answers are ranked from.
+            var qnas = Enumerable.Range(1, 6).Select(i => new { id = i, answer = "Store " + i, questions = new[] { $"Where is store {i}?" } });
+            await this.client.PostAsync("knowledgebases/candidates-kb/create", RuntimeFactory.Json(new { qnaList = qnas }));
+            var answers = await this.client.PostAsync("knowledgebases/candidates-kb/generateAnswer", RuntimeFactory.Json(new { question = "store", isTest = true, top = 10 }));
+            Assert.Equal(5, JObject.Parse(await answers.Content.ReadAsStringAsync())["answers"].Count());
         }
 
         [Fact]
@@ -48,17 +54,13 @@ namespace QnAMakerRuntime.Tests
         [Fact]
         public async Task KeepAliveCallsTheHealthRoute()
         {
-            var port = RuntimeFactory.FreePort();
-            using var listener = new HttpListener();
-            listener.Prefixes.Add($"http://localhost:{port}/");
-            listener.Start();
-
-            new KeepAliveService(new RecordingTelemetryClient(), new RuntimeSettings(new Dictionary<string, string> { ["RuntimePort"] = port.ToString() }));
-            var call = listener.GetContextAsync();
+            var call = RuntimeFactory.KeepAliveListener.GetContextAsync();
+            await this.client.GetAsync("healthstatus");
 
             Assert.Same(call, await Task.WhenAny(call, Task.Delay(10000)));
-            Assert.Equal("/healthstatus", call.Result.Request.Url.AbsolutePath);
-            call.Result.Response.Close();
+            var context = await call;
+            Assert.Equal("/healthstatus", context.Request.Url.AbsolutePath);
+            context.Response.Close();
         }
 
         [Fact]
@@ -69,7 +71,8 @@ namespace QnAMakerRuntime.Tests
             await this.client.PostAsync("knowledgebases/hooks-kb/create", RuntimeFactory.Json(new { qnaList = qnas }));
 
             await this.Hook(new { setNgramState = true, ngramState = true });
-            Assert.True(RuntimeConfig.EnableNgram);
+            await this.client.PostAsync("forcetermcountrefresh", RuntimeFactory.Json(new { kbId = "hooks-kb" }));
+            Assert.Equal(1, (int)JObject.Parse(await this.client.GetStringAsync("debugtermcounts"))["termCounts"]["hooks-kb"]["open today"]);
             await this.Hook(new { setNgramState = true, ngramState = false });
             await this.Hook(new { setMultiTestIndexState = true, multiTestIndexState = true });
             Assert.True(RuntimeConfig.EnableMultipleTestIndex);
@@ -101,12 +104,16 @@ namespace QnAMakerRuntime.Tests
             await this.WaitForConfig();
             var configFile = Path.Combine(RuntimeFactory.DataPath, "RuntimeConfig.json");
             var original = File.ReadAllText(configFile);
+            var runtimeConfig = typeof(RuntimeConfig).GetProperties().ToDictionary(p => p, p => p.GetValue(null));
             File.WriteAllText(configFile, "{\"cleanupStaleData\":true,\"enableMultipleTestIndex\":false,\"rankerVersion\":\"\",\"rankerMap\":[{\"key\":\"EN\",\"rankerFileUri\":\"u1\"}]}");
             try
             {
                 var settings = new Dictionary<string, string>(RuntimeFactory.Settings) { ["EnableMultipleTestIndex"] = "true", ["RuntimeNameForCallback"] = "cshosting.runtime" };
-                new RuntimeConfigHandler(new RuntimeSettings(settings), new RecordingTelemetryClient(), "region");
-                await WaitUntil(() => RuntimeConfig.RankerMap?.ContainsKey("en") == true);
+                var telemetry = new RecordingTelemetryClient();
+                new RuntimeConfigHandler(new RuntimeSettings(settings), telemetry, "region");
+
+                // The handler's last step logs the config it applied.
+                await WaitUntil(() => telemetry.Events.Count > 0);
 
                 Assert.Equal("u1", RuntimeConfig.RankerMap["en"]);
                 Assert.True(RuntimeConfig.EnableMultipleTestIndex);
@@ -115,7 +122,10 @@ namespace QnAMakerRuntime.Tests
             finally
             {
                 File.WriteAllText(configFile, original);
-                RuntimeConfig.EnableMultipleTestIndex = false;
+                foreach (var (property, value) in runtimeConfig)
+                {
+                    property.SetValue(null, value);
+                }
             }
         }
 

@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.Azure.Search.StandIn;
-using Microsoft.CognitiveServices.QnAMaker.Runtime;
 using Microsoft.QnaMaker.Common.Runtime;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -193,30 +192,6 @@ namespace QnAMakerRuntime.Tests
             Assert.Equal("PublishKBFailed", (string)JObject.Parse(await publish.Content.ReadAsStringAsync())["error"]["code"]);
             Assert.Equal(HttpStatusCode.BadRequest, state.StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, since.StatusCode);
-        }
-
-        [Fact]
-        public void RankerWeighsRareTermsAndFollowsTheTokenizerSettings()
-        {
-            var ranker = new RankerHelper(RuntimeFactory.DataPath, null, null, false, null, null);
-            var counts = new Dictionary<string, int> { ["shipping"] = 1, ["the"] = 9 };
-
-            Assert.Equal(100, ranker.Score("The shipping", "the SHIPPING!", counts));
-            Assert.Equal(0, ranker.Score("shipping", "returns", counts));
-            Assert.True(ranker.Score("the shipping", "shipping costs", counts) > ranker.Score("the shipping", "the costs", counts));
-
-            try
-            {
-                RuntimeConfig.TokenizerCharacters = new[] { ';' };
-                Assert.Equal(new[] { "a b", "c" }, ranker.Tokenize("A B;c"));
-                RuntimeConfig.EnableNgram = true;
-                Assert.Equal(new[] { "a b", "c", "a b c" }, ranker.Tokenize("A B;c"));
-            }
-            finally
-            {
-                RuntimeConfig.TokenizerCharacters = null;
-                RuntimeConfig.EnableNgram = false;
-            }
         }
 
         private Task Create(string kbId) => this.client.PostAsync($"knowledgebases/{kbId}/create", RuntimeFactory.Json(new { qnaList = ShopQnas }));

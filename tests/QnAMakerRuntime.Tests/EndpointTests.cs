@@ -143,9 +143,11 @@ namespace QnAMakerRuntime.Tests
         [Fact]
         public async Task ManagedCertificateComesFromTheKeyVault()
         {
-            var secret = await this.factory.Client(null).GetStringAsync("getManagedCert/TestCertificate");
+            var secret = await this.factory.Client().GetStringAsync("getManagedCert/TestCertificate");
 
             Assert.Equal("certificate-value", secret);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await this.factory.Client(null).GetAsync("getManagedCert/TestCertificate")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await this.factory.Client(null).PostAsync("getLinkedAzureSearchKey", RuntimeFactory.Json(new { csId = "cs1" }))).StatusCode);
         }
     }
 }

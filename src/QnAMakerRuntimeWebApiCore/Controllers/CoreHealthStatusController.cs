@@ -13,6 +13,7 @@ namespace QnAMakerRuntimeWebApiCore.Controllers
     using Microsoft.QnAMaker.Common.Utilities;
     using Microsoft.QnAMakerRuntimeWebApi.Handler;
     using Microsoft.QnAMakerRuntimeWebApi.Services;
+    using QnAMakerRuntimeWebApiCore.Filters;
 
     /// <summary>
     /// Provides ability to check for Runtime Health Status
@@ -75,6 +76,7 @@ namespace QnAMakerRuntimeWebApiCore.Controllers
         /// <returns>The search key.</returns>
         [HttpPost]
         [Route("getLinkedAzureSearchKey")]
+        [EPAuthorize]
         public async Task<ActionResult> GetAzKeyUsingManagedIdentity([FromBody] ManagedIdentityRequestDTO managedIdentityRequest)
         {
             ManagedIdentityResponseDTO response = new ManagedIdentityResponseDTO();
@@ -98,6 +100,7 @@ namespace QnAMakerRuntimeWebApiCore.Controllers
 
         [HttpGet]
         [Route("getManagedCert/{secretName}")]
+        [EPAuthorize]
         public ActionResult GetManagedCertificate(string secretName)
         {
             var keyvault = new KeyVaultSecretsStore(this.configuration, useCertificateAuth: false);

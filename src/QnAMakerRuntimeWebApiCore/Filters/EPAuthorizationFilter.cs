@@ -52,7 +52,8 @@ namespace QnAMakerRuntimeWebApiCore.Filters
         {
             actionContext.ThrowIfNull(nameof(actionContext));
 
-            var mustBeAuthorized = actionContext.Controller.GetType().GetCustomAttributes(false).Any(x => x.GetType() == typeof(EPAuthorizeAttribute));
+            var mustBeAuthorized = actionContext.Controller.GetType().GetCustomAttributes(false).Any(x => x.GetType() == typeof(EPAuthorizeAttribute))
+                || actionContext.ActionDescriptor.EndpointMetadata.Any(x => x.GetType() == typeof(EPAuthorizeAttribute));
             if (mustBeAuthorized)
             {
                 bool authorized = IsRequestAuthorized(actionContext.HttpContext?.Request?.Headers);

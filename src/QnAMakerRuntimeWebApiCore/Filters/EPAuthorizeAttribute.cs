@@ -3,7 +3,7 @@ namespace QnAMakerRuntimeWebApiCore.Filters
     using System;
 
     /// <summary>
-    /// Marks controllers whose requests must carry a valid endpoint key.
+    /// Marks controllers and actions whose requests must carry a valid endpoint key.
     /// </summary>
     /// <seealso cref="System.Attribute" />
     public class EPAuthorizeAttribute : Attribute

@@ -147,11 +147,7 @@ namespace Microsoft.QnAMakerRuntimeWebApiCore.Middleware
             context.Response.StatusCode = (int)statusCode;
             context.Response.ContentType = "application/json";
 
-            // The write is not awaited; the returned task completes before the body is necessarily
-            // sent.
-            context.Response.WriteAsync(JsonConvert.SerializeObject(runtimeErrorResponse));
-
-            return Task.CompletedTask;
+            return context.Response.WriteAsync(JsonConvert.SerializeObject(runtimeErrorResponse));
         }
 
         /// <summary>

@@ -72,7 +72,7 @@ namespace QnAMakerRuntimeWebApiCore.Controllers
 
             // MultipleLanguagesState.None leaves the context's own setting as it is; only an
             // explicit value from the input overrides it.
-            if (input.MultipleLanguagesState != MultipleLanguagesState.None)
+            if (input != null && input.MultipleLanguagesState != MultipleLanguagesState.None)
             {
                 qnaRequestContext.MultipleLanguagesState = input.MultipleLanguagesState;
             }

@@ -177,9 +177,12 @@ namespace QnAMakerRuntimeWebApiCore
             EndpointKeysDTO endpointKeys;
             var serializer = new XmlSerializer(typeof(EndpointKeysDTO));
 
-            using (var reader = new StreamReader(this.EndpointKeysXmlPath))
+            lock (Locker)
             {
-                endpointKeys = (EndpointKeysDTO)serializer.Deserialize(reader);
+                using (var reader = new StreamReader(this.EndpointKeysXmlPath))
+                {
+                    endpointKeys = (EndpointKeysDTO)serializer.Deserialize(reader);
+                }
             }
 
             return endpointKeys;
@@ -187,11 +190,11 @@ namespace QnAMakerRuntimeWebApiCore
 
         private void WriteEndpointKeysXml(EndpointKeysDTO endpointKeys)
         {
-            // The static lock makes writers in this process take turns; reads are not locked.
+            // The static lock makes writers and readers in this process take turns, so no reader
+            // sees the file half-written.
             lock (Locker)
             {
                 var serializer = new XmlSerializer(typeof(EndpointKeysDTO));
-                // StreamWriter truncates the existing file, so a reader can see it half-written.
                 using (var writer = new StreamWriter(this.EndpointKeysXmlPath))
                 {
                     serializer.Serialize(writer, endpointKeys);

@@ -173,8 +173,9 @@ namespace Microsoft.QnAMakerRuntimeWebApi.Handler
                     // We have fetched a new value for callback URL, lets retry the fetch with new URL.
                     if (!string.IsNullOrEmpty(oldCallbackUrl) && oldCallbackUrl != RuntimeConfig.CallbackUrl)
                     {
-                        // The recursive call resets metrics itself; flags set above stay in place
-                        // even if this second fetch fails.
+                        // The metrics already reported are reset first; flags set above stay in
+                        // place even if this second fetch fails.
+                        RuntimeMetrics.ResetRuntimeMetrics();
                         return await this.RefreshRuntimeConfigHandler();
                     }
                 }
@@ -199,9 +200,12 @@ namespace Microsoft.QnAMakerRuntimeWebApi.Handler
                 result = true;
             }
 
-            // Metrics are reset even when the fetch returned nothing, so counts from a failed
-            // report are lost.
-            RuntimeMetrics.ResetRuntimeMetrics();
+            // Metrics are reset only once the service has taken them; a failed report keeps them
+            // for the next one.
+            if (result)
+            {
+                RuntimeMetrics.ResetRuntimeMetrics();
+            }
 
             return result;
         }

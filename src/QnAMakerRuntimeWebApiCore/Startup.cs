@@ -171,12 +171,12 @@ namespace QnAMakerRuntimeWebApiCore
             if (app != null)
             {
                 var serviceProvider = app.ApplicationServices;
-                var ainsightExtension = serviceProvider.GetService<Microsoft.ApplicationInsights.Channel.ITelemetryChannel>();
+                var telemetryChannel = serviceProvider.GetService<Microsoft.ApplicationInsights.Channel.ITelemetryChannel>();
 
                 // The below lines are needed to set the endpoint address to fairfax if we are in Fairfax
-                if (ainsightExtension != null && this.isFairfaxEnvironment)
+                if (telemetryChannel != null && this.isFairfaxEnvironment)
                 {
-                    ainsightExtension.EndpointAddress = this.appInsightsFairfaxEndpoint;
+                    telemetryChannel.EndpointAddress = this.appInsightsFairfaxEndpoint;
                 }
 
                 if (this.runtimeSettings.IsMultiTenant)

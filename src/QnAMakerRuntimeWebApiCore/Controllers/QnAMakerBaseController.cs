@@ -43,12 +43,12 @@ namespace QnAMakerRuntimeWebApiCore.Controllers
 
             // Need to read User-Agent header also because powerApps does not support extension
             var useragent = Request.Headers["user-agent"];
-            var useragent2 = Request.Headers["x-ms-useragent"];
+            var msUserAgent = Request.Headers["x-ms-useragent"];
             // x-ms-useragent takes precedence over user-agent when present and non-empty; an empty
             // value falls back to the standard header.
-            if (!string.IsNullOrEmpty(useragent2))
+            if (!string.IsNullOrEmpty(msUserAgent))
             {
-                useragent = useragent2;
+                useragent = msUserAgent;
             }
 
             var qnaTestHookHeader = Request.Headers["QnAMakerTesthook"];

@@ -107,8 +107,7 @@ namespace QnAMakerRuntimeWebApiCore.Controllers
 
             var secret = Task.Run(async () =>
             {
-                var value = await keyvault.GetSecretValueAsync(secretName).ConfigureAwait(false);
-                return value;
+                return await keyvault.GetSecretValueAsync(secretName).ConfigureAwait(false);
             }).Result;
 
             return this.StatusCode(StatusCodes.Status200OK, secret);

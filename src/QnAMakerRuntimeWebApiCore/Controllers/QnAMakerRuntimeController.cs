@@ -561,7 +561,7 @@ namespace QnAMakerRuntimeWebApiCore.Controllers
         {
             // The refresh result is discarded; the response is "DONE" whenever no exception is
             // thrown.
-            var ignoreInboundCheck = await qnamakerService.ForceTermCountRefreshAsync(refreshKbIdDTO);
+            await qnamakerService.ForceTermCountRefreshAsync(refreshKbIdDTO);
             return StatusCode(200, "DONE");
         }
 
@@ -644,7 +644,7 @@ namespace QnAMakerRuntimeWebApiCore.Controllers
             {
                 // The update result is ignored; the hook still replies "DONE". No request size
                 // limit applies here, so large collections can be imported.
-                var result = await qnamakerService.UpdateKb(integrationTestHooksDTO.KbId, integrationTestHooksDTO.UpdateKbDocuments, qnaRequestContext);
+                await qnamakerService.UpdateKb(integrationTestHooksDTO.KbId, integrationTestHooksDTO.UpdateKbDocuments, qnaRequestContext);
             }
             else
             {

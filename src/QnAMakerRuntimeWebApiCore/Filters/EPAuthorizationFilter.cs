@@ -113,11 +113,8 @@ namespace QnAMakerRuntimeWebApiCore.Filters
             var epKeyManager = new EpKeysManager(this.configuration, this.telemetryClient);
             var endpointKeys = epKeyManager.GetEndpointKeys(null);
 
-            var authorized =
-                endpointKey.Equals(endpointKeys.PrimaryEndpointKey, System.StringComparison.InvariantCultureIgnoreCase)
+            return endpointKey.Equals(endpointKeys.PrimaryEndpointKey, System.StringComparison.InvariantCultureIgnoreCase)
                 || endpointKey.Equals(endpointKeys.SecondaryEndpointKey, System.StringComparison.InvariantCultureIgnoreCase);
-
-            return authorized;
         }
     }
 }

@@ -117,9 +117,7 @@ namespace Microsoft.QnAMakerRuntimeWebApi.Handler
 
             Directory.CreateDirectory(Path.Combine(this.baseFolder, fakeDir, RankerDataDirectoryName));
 
-            var filepath = this.WriteHeartbeat(timeStamp, Path.Combine(this.baseFolder, fakeDir));
-
-            return filepath;
+            return this.WriteHeartbeat(timeStamp, Path.Combine(this.baseFolder, fakeDir));
         }
 
         private string WriteHeartbeat(string timeStamp, string path = null)

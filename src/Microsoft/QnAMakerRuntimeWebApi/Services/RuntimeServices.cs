@@ -131,8 +131,7 @@ namespace Microsoft.QnAMakerRuntimeWebApi.Services
 
             StorageCredentials storageCredentials = new StorageCredentials(sasToken);
             // The final true selects HTTPS endpoints.
-            CloudStorageAccount cloudStorageAccount = new CloudStorageAccount(storageCredentials, storageAccountName, storageAccountSuffix, true);
-            return cloudStorageAccount;
+            return new CloudStorageAccount(storageCredentials, storageAccountName, storageAccountSuffix, true);
         }
 
         private void InitializeRuntimeService()

@@ -162,7 +162,7 @@ namespace Microsoft.CognitiveServices.QnAMaker.Runtime
         {
             var indexer = qnaRequestContext.IndexHelper;
             var ns = qnaRequestContext.TestKbNamespace;
-            bool? isProd = string.IsNullOrEmpty(state) ? (bool?)null : ParseState(state);
+            bool? isProd = string.IsNullOrEmpty(state) ? null : ParseState(state);
 
             if (isProd != true)
             {
